@@ -2,6 +2,7 @@ using Solvira.Utility.UI;
 using UnityEngine;
 using VIVE.OpenXR.Samples.Hand;
 using Solvira;
+using Solvira.Device.Leap;
 
 /// <summary>
 /// Rebuilds panel visibility and interactability every frame from the current settings, so it needs

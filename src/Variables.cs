@@ -4,7 +4,7 @@ using UnityEngine;
 using Solvira;
 using Solvira.Tools;
 
-public enum SkinType { Blue, Skin, Robot }
+public enum SkinType { Blue, Skin, Robot, None }
 public enum Mode { Mirror_Ball, Mirror_Object }
 public enum Position { Standing, Seated }
 /// <summary>
@@ -13,11 +13,11 @@ public enum Position { Standing, Seated }
 /// </summary>
 public enum T { A, B }
 public enum Responder { Space, Mouse, Manette }
-public enum MiniGame { Bounce, Dodge, Color }
+public enum MiniGame { Free, Buzzers, Slots, Shapes }
 public enum Hand { Left, Right }
-public enum HandPose { Hide, Open, Spread }
-public enum HandVisibility { Visible, Hidden }
-public enum SequenceType { Sequence, Alternation }
+public enum HandPose { Hide, Opened, Spread }
+public enum HandVisibility { Visible, Hidden, Frozen }
+public enum SequenceType { Sequence, Alternative, Random }
 public static class Variables
 {
 	/// <summary>
@@ -117,7 +117,7 @@ public static class Variables
 
 	public static MiniGame MiniGame
 	{
-		get => (MiniGame)GPv3.TryGetParameter<int>("miniGame", (int)MiniGame.Bounce);
+		get => (MiniGame)GPv3.TryGetParameter<int>("miniGame", (int)MiniGame.Free);
 		set => GPv3.TrySetParameter<int>("miniGame", (int)value);
 	}
 

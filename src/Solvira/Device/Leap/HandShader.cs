@@ -48,8 +48,8 @@ namespace Solvira.Device.Leap
         {
             if(renderer){
                 renderer.material.SetFloat("_lerpSkinTextures", Variables.SkinBlending);
-                renderer.material.SetColor("_mainColor", hideSkin || Variables.HandSkin == HandSkin.None ? new Color(0.7f, 0.7f, 0.7f) : Color.white);
-                renderer.material.SetInt("_hideSkin", hideSkin || Variables.HandSkin == HandSkin.None ? 1 : 0);
+                renderer.material.SetColor("_mainColor", hideSkin || Variables.HandSkin == SkinType.None ? new Color(0.7f, 0.7f, 0.7f) : Color.white);
+                renderer.material.SetInt("_hideSkin", hideSkin || Variables.HandSkin == SkinType.None ? 1 : 0);
                 renderer.material.SetInt("_mirrorEnabled", Singleton<HandsManager>.Instance.mirrorEnabled && Variables.MainHandVisibility != HandVisibility.Hidden ? 1 : 0);
                 renderer.material.SetVector("_mirrorOrigin", Singleton<HandsManager>.Instance.MirrorPosition);
                 // The normal's sign flips for right hands and again for mirrored ones. A left real
