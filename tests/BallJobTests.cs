@@ -1,0 +1,162 @@
+using Solvira.PatientManager;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>Jobs 1–7: the ball exercise, run through the scene and the frame loop.</summary>
+public class BallJobTests
+{
+    private static Transform Ball(Scene scene) => scene.Game.ballRight.transform;
+    private static Color BallColor(Scene scene) => scene.Game.ballLeft.GetComponent<Renderer>().sharedMaterial.GetColor("_mainColor");
+
+    [Fact]
+    public void SpaceAndTheButtonsStartAndPauseTheMirror()
+    {
+        var scene = Run.Start(leap: true);
+        scene.ReportHand(false, "palm");
+        Input.Press(KeyCode.Space);
+        scene.Frames(2);
+        Assert.True(scene.Hands.mirrorEnabled);
+        Assert.False(Run.Find("StartButton").activeSelf);
+        Assert.True(Run.Find("PauseButton").activeSelf);
+        Assert.Equal(0, Vector3.Distance(Camera.main.transform.position, scene.Hands.mirror.position), 4);
+        Assert.Equal(0, Vector3.Distance(Vector3.forward, scene.Hands.mirror.forward), 4);
+
+        Input.Press(KeyCode.Return);
+        scene.Frames(2);
+        Assert.True(scene.Game.ballEnabled);
+        Input.Press(KeyCode.Space);
+        scene.Frames(2);
+        Assert.False(scene.Hands.mirrorEnabled);
+        Assert.False(scene.Game.ballEnabled);
+        Assert.True(Run.Find("StartButton").activeSelf);
+
+        var buttons = Run.Find("ActionButtons").GetComponent<ManualStartPauseStopButtons>();
+        buttons.StartAction();
+        Assert.True(scene.Hands.mirrorEnabled);
+        buttons.PauseAction();
+        Assert.False(scene.Hands.mirrorEnabled);
+    }
+
+    [Fact]
+    public void ReturnSpawnsTheBallAboveTheHandAndABounceOnThePalmCounts()
+    {
+        var scene = Run.Start();
+        scene.ReportHand(false, "palm");
+        scene.Frames(2);
+        Input.Press(KeyCode.Return);
+        scene.Frames(3);
+        Transform target = scene.Hands.GetMainHandSpawnerTarget();
+        Assert.True(Ball(scene).position.y > target.position.y + 0.1f);
+        Assert.True(Ball(scene).localScale.x < 0.5f);
+        Assert.Equal(scene.Game.palmColor, BallColor(scene));
+
+        Assert.True(scene.Until(() => Variables.PalmBounces == 1, 85));
+        scene.Frames(1);
+        Assert.Equal("1 / 1", Run.Find("ScoreText").GetComponent<Text>().text);
+        Assert.Equal(100, Variables.Score);
+        Assert.Equal(scene.Game.backColor, BallColor(scene));
+    }
+
+    [Fact]
+    public void AWrongSideIsAnErrorUntilTheHandTurnsAndTheNextGoodSideCountsARotation()
+    {
+        var scene = Run.Start(leap: true);
+        scene.ReportHand(false, "palm");
+        scene.Frames(2);
+        Input.Press(KeyCode.Return);
+        Assert.True(scene.Until(() => Variables.PalmBounces == 1));
+        Assert.Equal(HandOrientation.Back, scene.Game.GetWantedHandOrientation());
+
+        Assert.True(scene.Until(() => Variables.BounceErrors == 1));
+        scene.Frames(1);
+        Assert.True(Run.Find("RightHand/Elbow/Wrist/HandArrows/ToBack").activeSelf);
+        Assert.False(Run.Find("RightHand/Elbow/Wrist/HandArrows/ToPalm").activeSelf);
+        Assert.Equal(50, Variables.Score);
+
+        scene.ReportHand(false, "back");
+        scene.Frames(2);
+        Assert.False(scene.Game.IsCollisionError());
+        Assert.True(scene.Until(() => Variables.BackBounces == 1));
+        Assert.Equal(1, Variables.HandRotations);
+    }
+
+    [Fact]
+    public void ABallThatMissesTheHandFallsAndLoopSpawnsAnother()
+    {
+        var scene = Run.Start(leap: true, parameters: "\"mainHand\": 1, \"handScale\": 100, \"ballCantFall\": false");
+        scene.ReportHand(false, "palm");
+        scene.Frames(2);
+        Input.Press(KeyCode.Return);
+        scene.Frames(40);
+        scene.ReportHand(false, "palm", new Vector3(0.5f, 0.95f, 0.3f));
+        Assert.True(scene.Until(() => Variables.Falls == 1));
+        Assert.True(scene.Game.ballEnabled);
+
+        GPv3.TrySetParameter("loop", false);
+        scene.Frames(40);
+        scene.ReportHand(false, "palm", Scene.RightRest);
+        Assert.True(scene.Until(() => Variables.Falls == 2));
+        Assert.False(scene.Game.ballEnabled);
+    }
+
+    [Fact]
+    public void ALostHandRemovesTheBallWhichRespawnsWhenItComesBack()
+    {
+        var scene = Run.Start(leap: true);
+        scene.ReportHand(false, "palm");
+        scene.Frames(2);
+        Input.Press(KeyCode.Return);
+        scene.Frames(5);
+        scene.ReportHand(false, "off");
+        scene.Frames(2);
+        Assert.False(scene.Game.ballEnabled);
+        scene.ReportHand(false, "palm");
+        scene.Frames(2);
+        Assert.True(scene.Game.ballEnabled);
+    }
+
+    [Fact]
+    public void UnderOpenXRAWristThatStaysExactlyStillIsLost()
+    {
+        var scene = Run.Start();
+        scene.ReportHand(false, "palm", new Vector3(0.151f, 0.95f, 0.3f));
+        scene.Frames(60);
+        Assert.True(scene.Hands.rightHand.gameObject.activeSelf);
+        scene.Frames(180);
+        Assert.False(scene.Hands.rightHand.gameObject.activeSelf);
+        scene.ReportHand(false, "palm", Scene.RightRest);
+        scene.Frames(1);
+        Assert.True(scene.Hands.rightHand.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void TheSecondBallIsTheMirrorImageOrAShiftWithoutMirroredMovement()
+    {
+        var scene = Run.Start(leap: true);
+        scene.ReportHand(false, "palm");
+        Input.Press(KeyCode.Space);
+        scene.Frames(2);
+        Input.Press(KeyCode.Return);
+        scene.Frames(20);
+        Vector3 main = Ball(scene).position, second = scene.Game.ballLeft.transform.position;
+        Vector3 mirror = scene.Hands.MirrorPosition, normal = scene.Hands.MirrorDirection;
+        Assert.Equal(-Vector3.Dot(main - mirror, normal), Vector3.Dot(second - mirror, normal), 4);
+        Assert.Equal(main.y, second.y, 4);
+
+        GPv3.TrySetParameter("notMirroredMovement", true);
+        scene.Frames(1);
+        Vector3 shift = scene.Game.ballLeft.transform.position - Ball(scene).position;
+        Assert.Equal(2 * scene.Hands.initialHandToMirrorDistance, Mathf.Abs(Vector3.Dot(shift, normal)), 4);
+    }
+
+    [Fact]
+    public void TheScorePanelShowsInTheBallExerciseOnly()
+    {
+        Run.Start();
+        Assert.True(Run.Find("ScoreCanvas").activeSelf);
+        Assert.Equal("0 / 0", Run.Find("ScoreText").GetComponent<Text>().text);
+        Run.Start(project: 1).Frames(1);
+        Assert.False(Run.Find("ScoreCanvas").activeSelf);
+    }
+}
