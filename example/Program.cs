@@ -62,7 +62,8 @@ public static class Program
         case "set":
             object value = bool.TryParse(w[2], out bool b) ? b
                 : double.TryParse(w[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : (object)w[2];
-            GPv3.TrySetParameter(w[1], value);
+            if (w[1] == "project") GPv3.Project = int.Parse(w[2]);
+            else GPv3.TrySetParameter(w[1], value);
             break;
         case "send":
             Send(w);
@@ -148,11 +149,13 @@ public static class Program
         var arrows = new[] { hands.leftHand, hands.rightHand }.SelectMany(h => h.Find("Elbow").Find("Wrist").Find("HandArrows") is Transform a
             ? a.Cast<Transform>().Where(t => t.gameObject.activeInHierarchy).Select(t => h.name + " " + t.name) : new string[0]);
         Console.WriteLine("arrows: " + (arrows.Any() ? string.Join(", ", arrows) : "none"));
-        var game3 = game.Table.Cast<Transform>().FirstOrDefault(t => t.name.EndsWith("(Clone)"));
-        if (game3 != null)
-            Console.WriteLine($"minigame {game3.name}: " + string.Join(", ", game3.GetComponentsInChildren<Rigidbody>()
-                .Select(r => r.name + " " + r.transform.position)));
-        else if (Variables.CurrentExercice == Mode.Mirror_Object) Console.WriteLine("minigame none");
+        var minigame = game.Table.Cast<Transform>().FirstOrDefault(t => t.name.EndsWith("(Clone)"));
+        Console.WriteLine("minigame " + (minigame == null ? "none" : minigame.name + ": " + string.Join(", ",
+            UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.GetComponent<Rigidbody>() || t.GetComponent<InteractableBuzzer>())
+                .Select(t => t.name + " " + t.position + (t.GetComponent<Rigidbody>()?.isKinematic == true ? " kinematic" : "")
+                    + (t.GetComponentInChildren<Light>()?.enabled == true ? " lit" : "")
+                    + (t.parent == null ? " loose" : t.parent == game.Table ? " on the table"
+                        : t.parent.GetComponent<MirroredChildObjects>() || t.parent == minigame ? "" : " held by " + t.parent.name)))));
     }
 
     private static string Ball(GameObject ball) => ball.activeSelf ? ball.transform.position.ToString() : "hidden";

@@ -70,7 +70,11 @@ public class BallJobTests
 
         Assert.True(scene.Until(() => Variables.BounceErrors == 1));
         scene.Frames(1);
-        Assert.True(Run.Find("RightHand/Elbow/Wrist/HandArrows/ToBack").activeSelf);
+        Transform arrow = Run.Find("RightHand/Elbow/Wrist/HandArrows/ToBack").transform;
+        Assert.True(arrow.gameObject.activeSelf);
+        float swing = arrow.localEulerAngles.z;
+        scene.Frames(20);
+        Assert.NotEqual(swing, arrow.localEulerAngles.z, 1);
         Assert.False(Run.Find("RightHand/Elbow/Wrist/HandArrows/ToPalm").activeSelf);
         Assert.Equal(50, Variables.Score);
 

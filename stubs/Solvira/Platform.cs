@@ -5,7 +5,8 @@
 // GPv3 reads and writes parameters, results and translations; Communication writes them back to
 // the session file (when one was loaded) and prints them; ExerciseState carries the platform's
 // special event; the UI blocks are the practitioner panel's controls.
-// Members for the host only: GPv3.Load and GPv3.Parameters / Results.
+// Members for the host only: GPv3.Load, GPv3.Project (the practitioner switches exercise) and
+// GPv3.Parameters / Results.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,7 +30,7 @@ namespace Solvira.PatientManager
 {
     public static class GPv3
     {
-        internal static int project;
+        public static int Project { get; set; }
         internal static string language = "EN";
         internal static string sessionPath;
         private static Dictionary<string, object> parameters = new Dictionary<string, object>();
@@ -43,7 +44,7 @@ namespace Solvira.PatientManager
         public static void Load(string path)
         {
             sessionPath = path;
-            project = 0;
+            Project = 0;
             language = "EN";
             parameters = new Dictionary<string, object>();
             results = new Dictionary<string, object>();
@@ -51,7 +52,7 @@ namespace Solvira.PatientManager
             if (path == null) return;
             using var document = JsonDocument.Parse(File.ReadAllText(path));
             JsonElement root = document.RootElement;
-            if (root.TryGetProperty("project", out var p)) project = p.GetInt32();
+            if (root.TryGetProperty("project", out var p)) Project = p.GetInt32();
             if (root.TryGetProperty("language", out var l)) language = l.GetString();
             if (root.TryGetProperty("parameters", out var ps)) parameters = Read(ps);
             if (root.TryGetProperty("results", out var rs)) results = Read(rs);
@@ -112,7 +113,7 @@ namespace Solvira.PatientManager
             if (sessionPath == null) return;
             var session = new Dictionary<string, object>
             {
-                ["project"] = project, ["language"] = language, ["parameters"] = parameters,
+                ["project"] = Project, ["language"] = language, ["parameters"] = parameters,
                 ["translations"] = translations, ["results"] = results,
             };
             File.WriteAllText(sessionPath, JsonSerializer.Serialize(session, new JsonSerializerOptions { WriteIndented = true }));
@@ -149,7 +150,7 @@ namespace Solvira.Tools
     {
         public static class Projects
         {
-            public static int GetProjectIndex() => PatientManager.GPv3.project;
+            public static int GetProjectIndex() => PatientManager.GPv3.Project;
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's object model (UnityEngine.Object, GameObject, Component,
 // Behaviour, MonoBehaviour, ScriptableObject): a scene list of live objects, Unity's null
 // semantics for destroyed objects, Instantiate with reference remapping and end-of-frame Destroy.
-// Members for the host only: the GameObject(string, params Type[]) constructor; GameObject.Find
+// Members for the host only: the GameObject(string, params Type[]) constructor, FindObjectsOfType
+// (active objects' components of a type); GameObject.Find
 // also finds inactive objects and takes a "Parent/Child" path.
 using System;
 using System.Collections;
@@ -39,6 +40,9 @@ namespace UnityEngine
                 if (c is T t && !c.destroyed && c.gameObject.activeInHierarchy) return t;
             return null;
         }
+
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.components
+            .Where(c => !c.destroyed && c.gameObject.activeInHierarchy).OfType<T>().ToArray();
 
         public static T Instantiate<T>(T original) where T : Object
         {
