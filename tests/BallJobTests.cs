@@ -12,7 +12,7 @@ public class BallJobTests
     [Fact]
     public void SpaceAndTheButtonsStartAndPauseTheMirror()
     {
-        var scene = Run.Start(leap: true);
+        var scene = Run.Start(usb: Run.Leap);
         scene.ReportHand(false, "palm");
         Input.Press(KeyCode.Space);
         scene.Frames(2);
@@ -61,7 +61,7 @@ public class BallJobTests
     [Fact]
     public void AWrongSideIsAnErrorUntilTheHandTurnsAndTheNextGoodSideCountsARotation()
     {
-        var scene = Run.Start(leap: true);
+        var scene = Run.Start(usb: Run.Leap);
         scene.ReportHand(false, "palm");
         scene.Frames(2);
         Input.Press(KeyCode.Return);
@@ -88,7 +88,7 @@ public class BallJobTests
     [Fact]
     public void ABallThatMissesTheHandFallsAndLoopSpawnsAnother()
     {
-        var scene = Run.Start(leap: true, parameters: "\"mainHand\": 1, \"handScale\": 100, \"ballCantFall\": false");
+        var scene = Run.Start(usb: Run.Leap, parameters: "\"mainHand\": 1, \"handScale\": 100, \"ballCantFall\": false");
         scene.ReportHand(false, "palm");
         scene.Frames(2);
         Input.Press(KeyCode.Return);
@@ -107,7 +107,7 @@ public class BallJobTests
     [Fact]
     public void ALostHandRemovesTheBallWhichRespawnsWhenItComesBack()
     {
-        var scene = Run.Start(leap: true);
+        var scene = Run.Start(usb: Run.Leap);
         scene.ReportHand(false, "palm");
         scene.Frames(2);
         Input.Press(KeyCode.Return);
@@ -137,7 +137,7 @@ public class BallJobTests
     [Fact]
     public void TheSecondBallIsTheMirrorImageOrAShiftWithoutMirroredMovement()
     {
-        var scene = Run.Start(leap: true);
+        var scene = Run.Start(usb: Run.Leap);
         scene.ReportHand(false, "palm");
         Input.Press(KeyCode.Space);
         scene.Frames(2);

@@ -9,7 +9,7 @@ public class ObjectJobTests
 {
     private static Scene Start(int miniGame, bool mirror = false, bool leap = false)
     {
-        var scene = Run.Start(project: 1, leap: leap, parameters: $"\"mainHand\": 1, \"handScale\": 100, \"miniGame\": {miniGame}");
+        var scene = Run.Start(project: 1, usb: leap ? Run.Leap : null, parameters: $"\"mainHand\": 1, \"handScale\": 100, \"miniGame\": {miniGame}");
         if (mirror) Input.Press(KeyCode.Space);
         scene.Frames(2);
         return scene;
@@ -128,11 +128,12 @@ public class ObjectJobTests
         scene.ReportHand(false, "palm", wrist + new Vector3(0, 0.05f, 0));
         scene.Frames(1);
         Assert.Equal(wrist.y + 0.085f, cube.position.y, 3);
+        scene.ReportHand(false, "palm", wrist + new Vector3(0, 0.06f, 0));
         scene.ReportFingers(false, false);
         scene.Frames(2);
         Assert.Same(scene.Table, cube.parent);
         Assert.False(body.isKinematic);
-        if (!leap) Assert.Equal(0, body.velocity.y, 3);
+        if (!leap) Assert.Equal(0.01f / Time.deltaTime, body.velocity.y, 3);
     }
 
     [Fact]

@@ -10,18 +10,19 @@ public static class Run
     [DllImport("libc")] private static extern int unsetenv(string name);
 
     public static string Folder;
+    public const string Leap = "2936:1206";
 
     public static Scene Start(int project = 0, string parameters = "\"mainHand\": 1, \"handScale\": 100",
-        string language = "EN", string translations = "", bool leap = false)
+        string language = "EN", string translations = "", string usb = null)
     {
         Folder = Path.Combine(Path.GetTempPath(), "mirror-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
         Application.persistentDataPath = Folder;
-        if (leap)
+        if (usb != null)
         {
             Directory.CreateDirectory(Path.Combine(Folder, "usb", "1-1"));
-            File.WriteAllText(Path.Combine(Folder, "usb", "1-1", "idVendor"), "2936\n");
-            File.WriteAllText(Path.Combine(Folder, "usb", "1-1", "idProduct"), "1206\n");
+            File.WriteAllText(Path.Combine(Folder, "usb", "1-1", "idVendor"), usb.Split(':')[0] + "\n");
+            File.WriteAllText(Path.Combine(Folder, "usb", "1-1", "idProduct"), usb.Split(':')[1] + "\n");
             setenv("USB_DEVICES_PATH", Path.Combine(Folder, "usb"), 1);
         }
         else unsetenv("USB_DEVICES_PATH");

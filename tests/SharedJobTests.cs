@@ -18,7 +18,7 @@ public class SharedJobTests
         var position = new Vector3(0.2f, 1, 0.3f);
         foreach (bool leap in new[] { false, true })
         {
-            var scene = Run.Start(leap: leap);
+            var scene = Run.Start(usb: leap ? Run.Leap : null);
             Assert.Equal(leap ? HandTrackingTechnology.Leap : HandTrackingTechnology.SteamVR, scene.Hands.detectedTechnology);
             scene.ReportHand(false, "palm", position);
             scene.Frames(2);
@@ -31,7 +31,7 @@ public class SharedJobTests
     [Fact]
     public void WithTheMirrorOnlyTheMainHandShowsAndItsTwinIsReflected()
     {
-        var scene = Run.Start(leap: true);
+        var scene = Run.Start(usb: Run.Leap);
         scene.ReportHand(true, "palm");
         scene.ReportHand(false, "palm");
         scene.Frames(2);
@@ -63,7 +63,7 @@ public class SharedJobTests
     [Fact]
     public void PosesOpenHideAndFreezeTheMainHand()
     {
-        var scene = Run.Start(leap: true, parameters: "\"mainHand\": 1, \"handScale\": 100, \"handPose\": 1");
+        var scene = Run.Start(usb: Run.Leap, parameters: "\"mainHand\": 1, \"handScale\": 100, \"handPose\": 1");
         scene.ReportHand(false, "palm");
         scene.ReportFingers(false, true);
         Input.Press(KeyCode.Space);
@@ -109,7 +109,7 @@ public class SharedJobTests
     [Fact]
     public void TheMainHandWithinACentimetreOfTheMirrorShowsBothPopups()
     {
-        var scene = Run.Start(leap: true);
+        var scene = Run.Start(usb: Run.Leap);
         scene.ReportHand(false, "palm");
         Input.Press(KeyCode.Space);
         scene.Frames(2);
@@ -123,7 +123,7 @@ public class SharedJobTests
     [Fact]
     public void ButtonLabelsComeFromTheTranslationsOrTheLanguage()
     {
-        Run.Start(translations: "\"start_button_label\": \"GO\", \"pause_button_label\": \"HOLD\"");
+        Run.Start(language: "FR", translations: "\"start_button_label\": \"GO\", \"pause_button_label\": \"HOLD\"");
         Assert.Equal("GO", Run.Find("StartButton/Label").GetComponent<UnityEngine.UI.Text>().text);
         Assert.Equal("HOLD", Run.Find("PauseButton/Label").GetComponent<UnityEngine.UI.Text>().text);
         string log = Run.Capture(() => Run.Start(language: "FR"));
