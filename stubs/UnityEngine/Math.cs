@@ -1,6 +1,8 @@
 // Stand-in for Unity's maths types with Unity's conventions: left-handed axes, Euler angles in
 // degrees applied Z, then X, then Y; Mathf.RoundToInt rounds half to even; Random.value in [0, 1].
 // Vector3 and Quaternion hold only their x, y, z (w) fields, as the scripts fill them field by field.
+// Members for the host only: Vector3.right, Quaternion.eulerAngles, Keyframe, the AnimationCurve
+// constructor, and ToString for printing.
 using System;
 using System.Globalization;
 
@@ -38,11 +40,11 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        internal static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
 
-        public static float Angle(Vector3 from, Vector3 to)
+        internal static float Angle(Vector3 from, Vector3 to)
         {
             float denominator = (float)Math.Sqrt((double)Dot(from, from) * Dot(to, to));
             if (denominator < 1e-15f) return 0;
@@ -210,7 +212,7 @@ namespace UnityEngine
             return max;
         }
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static float Clamp01(float t) => t < 0 ? 0 : t > 1 ? 1 : t;
+        internal static float Clamp01(float t) => t < 0 ? 0 : t > 1 ? 1 : t;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0;
     }

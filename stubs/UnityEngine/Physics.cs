@@ -55,7 +55,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (var c in Live())
                 if (c.Bounds().Enter(ray, out float distance) && distance <= maxDistance)
-                    hits.Add(new RaycastHit { collider = c, distance = distance, point = ray.origin + ray.direction * distance });
+                    hits.Add(new RaycastHit { collider = c });
             return hits.ToArray();
         }
     }
@@ -92,8 +92,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public float distance;
-        public Vector3 point;
     }
 
     public abstract class Collider : Component
