@@ -90,8 +90,14 @@ namespace UnityEngine
         private static IEnumerable<MonoBehaviour> Behaviours() =>
             components.OfType<MonoBehaviour>().Where(b => !b.destroyed).OrderBy(Order).ThenBy(b => b.id);
 
-        private static int Order(Component c) =>
-            c.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        private static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+
+        private static int Order(Component c)
+        {
+            if (!orders.TryGetValue(c.GetType(), out int order))
+                orders[c.GetType()] = order = c.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return order;
+        }
 
         internal static bool Runs(Behaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
 
