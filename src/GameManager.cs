@@ -386,8 +386,8 @@ public class GameManager : Singleton<GameManager>
             // In non-mirrored movement the second ball is shifted toward the other side by twice
             // the initial hand-to-mirror distance instead of being reflected, so it moves the same
             // way as the main ball.
-            return position + (Variables.MainHand == Hand.Left ? -Singleton<HandsManager>.Instance.MirrorDirection
-              : Singleton<HandsManager>.Instance.MirrorDirection) * 2 * Singleton<HandsManager>.Instance.initialHandToMirrorDistance;
+            return position + (Variables.MainHand == Hand.Left ? Singleton<HandsManager>.Instance.MirrorDirection
+              : -Singleton<HandsManager>.Instance.MirrorDirection) * 2 * Singleton<HandsManager>.Instance.initialHandToMirrorDistance;
         }
 
         // Reflects across the mirror plane by subtracting twice the signed distance along the

@@ -129,7 +129,7 @@ public static class Variables
 
 	public static float HandScale
 	{
-		get => GPv3.TryGetParameter<float>("handScale", 1f);
+		get => GPv3.TryGetParameter<float>("handScale", 100f);
 		set => GPv3.TrySetParameter<float>("handScale", value);
 	}
 

@@ -88,7 +88,7 @@ public class BallJobTests
     [Fact]
     public void ABallThatMissesTheHandFallsAndLoopSpawnsAnother()
     {
-        var scene = Run.Start(usb: Run.Leap, parameters: "\"mainHand\": 1, \"handScale\": 100, \"ballCantFall\": false");
+        var scene = Run.Start(usb: Run.Leap, parameters: "\"mainHand\": 1, \"ballCantFall\": false");
         scene.ReportHand(false, "palm");
         scene.Frames(2);
         Input.Press(KeyCode.Return);
@@ -135,23 +135,28 @@ public class BallJobTests
     }
 
     [Fact]
-    public void TheSecondBallIsTheMirrorImageOrAShiftWithoutMirroredMovement()
+    public void TheSecondBallIsTheMirrorImageOrAShiftOverTheMirroredHandWithoutMirroredMovement()
     {
-        var scene = Run.Start(usb: Run.Leap);
-        scene.ReportHand(false, "palm");
-        Input.Press(KeyCode.Space);
-        scene.Frames(2);
-        Input.Press(KeyCode.Return);
-        scene.Frames(20);
-        Vector3 main = Ball(scene).position, second = scene.Game.ballLeft.transform.position;
-        Vector3 mirror = scene.Hands.MirrorPosition, normal = scene.Hands.MirrorDirection;
-        Assert.Equal(-Vector3.Dot(main - mirror, normal), Vector3.Dot(second - mirror, normal), 4);
-        Assert.Equal(main.y, second.y, 4);
+        foreach (bool left in new[] { false, true })
+        {
+            var scene = Run.Start(usb: Run.Leap, parameters: $"\"mainHand\": {(left ? 0 : 1)}");
+            scene.ReportHand(left, "palm", new Vector3(left ? -0.22f : 0.22f, 0.9f, 0.25f));
+            Input.Press(KeyCode.Space);
+            scene.Frames(2);
+            Input.Press(KeyCode.Return);
+            scene.Frames(20);
+            Transform main = left ? scene.Game.ballLeft.transform : Ball(scene), second = left ? Ball(scene) : scene.Game.ballLeft.transform;
+            Vector3 mirror = scene.Hands.MirrorPosition, normal = scene.Hands.MirrorDirection;
+            Assert.Equal(-Vector3.Dot(main.position - mirror, normal), Vector3.Dot(second.position - mirror, normal), 4);
+            Assert.Equal(main.position.y, second.position.y, 4);
 
-        GPv3.TrySetParameter("notMirroredMovement", true);
-        scene.Frames(1);
-        Vector3 shift = scene.Game.ballLeft.transform.position - Ball(scene).position;
-        Assert.Equal(2 * scene.Hands.initialHandToMirrorDistance, Mathf.Abs(Vector3.Dot(shift, normal)), 4);
+            GPv3.TrySetParameter("notMirroredMovement", true);
+            scene.Frames(1);
+            string side = left ? "Left" : "Right";
+            Vector3 wrist = Run.Find(side + "Hand/Elbow/Wrist").transform.position, twin = Run.Find(side + "MirroredHand/Elbow/Wrist").transform.position;
+            Assert.Equal(0, Vector3.Distance(second.position - twin, main.position - wrist), 4);
+            Assert.True(Run.Find(left ? "BeamRight" : "BeamLeft").activeSelf);
+        }
     }
 
     [Fact]

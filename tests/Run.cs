@@ -12,7 +12,7 @@ public static class Run
     public static string Folder;
     public const string Leap = "2936:1206";
 
-    public static Scene Start(int project = 0, string parameters = "\"mainHand\": 1, \"handScale\": 100",
+    public static Scene Start(int project = 0, string parameters = "\"mainHand\": 1",
         string language = "EN", string translations = "", string usb = null)
     {
         Folder = Path.Combine(Path.GetTempPath(), "mirror-tests-" + Guid.NewGuid().ToString("N"));

@@ -50,20 +50,23 @@ public class SharedJobTests
     }
 
     [Fact]
-    public void TheDisplayedHandIsScaledByTheHandScaleSetting()
+    public void TheDisplayedHandIsScaledByTheHandScaleSettingLifeSizeByDefault()
     {
-        var scene = Run.Start(parameters: "\"mainHand\": 1, \"handScale\": 150");
-        scene.ReportHand(false, "palm");
-        scene.Frames(2);
-        float tracked = Vector3.Distance(Wrist("OpenXRRightHand").position, Run.Find("OpenXRRightHand/Elbow/Wrist/Index1/Index2/Index3").transform.position);
-        float shown = Vector3.Distance(Wrist("RightHand").position, Run.Find("RightHand/Elbow/Wrist/Index1/Index2/Index3").transform.position);
-        Assert.Equal(1.5f * tracked, shown, 4);
+        foreach (var (handScale, factor) in new[] { ("", 1f), (", \"handScale\": 150", 1.5f) })
+        {
+            var scene = Run.Start(parameters: "\"mainHand\": 1" + handScale);
+            scene.ReportHand(false, "palm");
+            scene.Frames(2);
+            float tracked = Vector3.Distance(Wrist("OpenXRRightHand").position, Run.Find("OpenXRRightHand/Elbow/Wrist/Index1/Index2/Index3").transform.position);
+            float shown = Vector3.Distance(Wrist("RightHand").position, Run.Find("RightHand/Elbow/Wrist/Index1/Index2/Index3").transform.position);
+            Assert.Equal(factor * tracked, shown, 4);
+        }
     }
 
     [Fact]
     public void PosesOpenHideAndFreezeTheMainHand()
     {
-        var scene = Run.Start(usb: Run.Leap, parameters: "\"mainHand\": 1, \"handScale\": 100, \"handPose\": 1");
+        var scene = Run.Start(usb: Run.Leap, parameters: "\"mainHand\": 1, \"handPose\": 1");
         scene.ReportHand(false, "palm");
         scene.ReportFingers(false, true);
         Input.Press(KeyCode.Space);
@@ -211,7 +214,7 @@ public class SharedJobTests
         Assert.Contains("[platform] results {\"palmBounces\":3", printed);
         string session = File.ReadAllText(Path.Combine(Run.Folder, "session.json"));
         Assert.Contains("\"palmBounces\": 3", session);
-        Assert.Contains("\"handScale\": 100", session);
+        Assert.Contains("\"mainHand\": 1", session);
     }
 
     [Fact]
