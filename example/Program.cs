@@ -146,7 +146,7 @@ public static class Program
             return $"{name} \"{button.GetComponentInChildren<Text>().text}\" {(button.activeInHierarchy ? "shown" : "hidden")}";
         })));
         Console.WriteLine($"popup {OnOff(GameObject.Find("PatientPopup").activeSelf)}, practitioner popup {OnOff(GameObject.Find("PractitionerPopup").activeSelf)}");
-        var arrows = new[] { hands.leftHand, hands.rightHand }.SelectMany(h => h.Find("Elbow").Find("Wrist").Find("HandArrows") is Transform a
+        var arrows = new[] { hands.leftHand, hands.rightHand, hands.leftMirroredHand, hands.rightMirroredHand }.SelectMany(h => h.Find("Elbow").Find("Wrist").Find("HandArrows") is Transform a
             ? a.Cast<Transform>().Where(t => t.gameObject.activeInHierarchy).Select(t => h.name + " " + t.name) : new string[0]);
         Console.WriteLine("arrows: " + (arrows.Any() ? string.Join(", ", arrows) : "none"));
         var minigame = game.Table.Cast<Transform>().FirstOrDefault(t => t.name.EndsWith("(Clone)"));

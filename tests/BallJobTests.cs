@@ -63,6 +63,7 @@ public class BallJobTests
     {
         var scene = Run.Start(usb: Run.Leap);
         scene.ReportHand(false, "palm");
+        Input.Press(KeyCode.Space);
         scene.Frames(2);
         Input.Press(KeyCode.Return);
         Assert.True(scene.Until(() => Variables.PalmBounces == 1));
@@ -76,6 +77,7 @@ public class BallJobTests
         scene.Frames(20);
         Assert.NotEqual(swing, arrow.localEulerAngles.z, 1);
         Assert.False(Run.Find("RightHand/Elbow/Wrist/HandArrows/ToPalm").activeSelf);
+        Assert.True(Run.Find("RightMirroredHand/Elbow/Wrist/HandArrows/ToBack").activeInHierarchy);
         Assert.Equal(50, Variables.Score);
 
         scene.ReportHand(false, "back");

@@ -71,8 +71,11 @@ public class SharedJobTests
         scene.ReportFingers(false, true);
         Input.Press(KeyCode.Space);
         scene.Frames(2);
-        var index = Run.Find("RightHand/Elbow/Wrist/Index1").transform;
-        Assert.Equal(0, Vector3.Distance(Quaternion.Euler(new Vector3(-12, 0, 0)) * Vector3.up, index.localRotation * Vector3.up), 4);
+        foreach (string hand in new[] { "RightHand", "RightMirroredHand" })
+        {
+            var index = Run.Find(hand + "/Elbow/Wrist/Index1").transform;
+            Assert.Equal(0, Vector3.Distance(Quaternion.Euler(new Vector3(-12, 0, 0)) * Vector3.up, index.localRotation * Vector3.up), 4);
+        }
 
         GPv3.TrySetParameter("mainHandVisibility", (int)HandVisibility.Hidden);
         scene.Frames(1);
