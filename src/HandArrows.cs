@@ -35,9 +35,10 @@ public class HandArrows : MonoBehaviour
 		ballSpawnerTarget = transform.parent.Find("BallSpawnerTarget");
 		palmRenderer = toPalm.GetComponentInChildren<Renderer>();
 		backRenderer = toBack.GetComponentInChildren<Renderer>();
-		// Shared materials are used, so every renderer sharing them sees these property changes.
-		palmMaterial = palmRenderer.sharedMaterial;
-		backMaterial = backRenderer.sharedMaterial;
+		// Each renderer gets its own material copy, so this hand's mirror data doesn't reach the
+		// other hands' arrows.
+		palmMaterial = palmRenderer.material;
+		backMaterial = backRenderer.material;
 	}
 
 	private void Update()

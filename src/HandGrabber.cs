@@ -119,11 +119,11 @@ public class HandGrabber : MonoBehaviour
                 // A grab needs the thumb and some other finger on the same body, pointing in
                 // opposite directions (negative dot product), with at least one direction longer
                 // than 0.05 so near-zero vectors don't count. Several bodies can match in one
-                // frame; the later Grab calls are ignored because Grab skips bodies whose gravity
-                // is already off.
+                // frame; only the first one grabbed is held.
                 if (hoverDict.ContainsKey(rigidbody) && hoverDict[rigidbody].Any(finger => Vector3.Dot(_thumb.Direction.normalized, finger.Direction.normalized) < 0 && (_thumb.Direction.magnitude > 0.05f || finger.Direction.magnitude > 0.05f)))
                 {
                     Grab(rigidbody);
+                    if (_grabbedObject) break;
                 }
             }
         }

@@ -38,6 +38,9 @@ public class InteractableBuzzer : MonoBehaviour
 
     private void Update()
     {
+        // A collider disabled or destroyed inside the trigger sends no exit, so it is dropped here.
+        _collisions.RemoveAll(collider => !collider || !collider.enabled || !collider.gameObject.activeInHierarchy);
+
         if (!Application.isPlaying)
         {
             baseRenderer.material = material;

@@ -29,7 +29,14 @@ public class SerializableDictionary<TKey, TValue>
     public TValue this[TKey key]
     {
         get => runtimeDict[key];
-        set => runtimeDict[key] = value;
+        set
+        {
+            runtimeDict[key] = value;
+            // The serialized lists follow, so the change survives a save or reload.
+            var index = keys.IndexOf(key);
+            if (index >= 0) values[index] = value;
+            else { keys.Add(key); values.Add(value); }
+        }
     }
 
     /// <summary>

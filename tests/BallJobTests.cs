@@ -78,6 +78,9 @@ public class BallJobTests
         Assert.NotEqual(swing, arrow.localEulerAngles.z, 1);
         Assert.False(Run.Find("RightHand/Elbow/Wrist/HandArrows/ToPalm").activeSelf);
         Assert.True(Run.Find("RightMirroredHand/Elbow/Wrist/HandArrows/ToBack").activeInHierarchy);
+        // Each hand's arrows clip on its own side of the mirror
+        Assert.Equal(-1, arrow.GetComponent<Renderer>().sharedMaterial.GetVector("_mirrorNormal").x, 4);
+        Assert.Equal(1, Run.Find("RightMirroredHand/Elbow/Wrist/HandArrows/ToBack").GetComponent<Renderer>().sharedMaterial.GetVector("_mirrorNormal").x, 4);
         Assert.Equal(50, Variables.Score);
 
         scene.ReportHand(false, "back");

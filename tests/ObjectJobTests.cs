@@ -118,11 +118,14 @@ public class ObjectJobTests
         scene.Frames(1);
         Transform cube = Object("Cube");
         cube.position = wrist + new Vector3(0.02f, 0.035f, 0.09f);
+        // A second object in the same pinch is not taken by the finger grabber
+        Object("Cylinder").position = cube.position + new Vector3(0.002f, 0, 0);
         scene.ReportFingers(false, true);
         scene.Frames(2);
         var body = cube.GetComponent<Rigidbody>();
         Assert.True(body.isKinematic);
         Assert.Equal(leap, body.useGravity);
+        Assert.True(Object("Cylinder").GetComponent<Rigidbody>().useGravity);
         Assert.Equal("Thumb3", cube.parent.name);
 
         scene.ReportHand(false, "palm", wrist + new Vector3(0, 0.05f, 0));

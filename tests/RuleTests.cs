@@ -195,6 +195,13 @@ public class ObjectRuleTests
         Assert.Equal(new[] { 1, 1, 3 }, keys);
         Assert.Equal(new[] { "a", "b", "d" }, values);
         Assert.True(dictionary.TryGetValue(3, out string three) && three == "d");
+
+        // Values set through the indexer survive a reload from the serialized lists
+        dictionary[1] = "x";
+        dictionary[4] = "y";
+        dictionary.InitRuntime();
+        Assert.Equal("x", dictionary[1]);
+        Assert.Equal("y", dictionary[4]);
     }
 
     [Fact]

@@ -47,6 +47,13 @@ public class SharedJobTests
         Assert.Equal(-Vector3.Dot(wrist - mirror, normal), Vector3.Dot(twin - mirror, normal), 4);
         Assert.Equal(wrist.y, twin.y, 4);
         Assert.Equal(wrist.z, twin.z, 4);
+        // The off side is served by the main hand's mirrored copy
+        Assert.Same(scene.Hands.rightMirroredHand, scene.Hands.GetLeftHand());
+
+        // A mirrored hand with no target stays at the mirror without failing
+        scene.Hands.rightMirroredHand.GetComponent<MirroredHand>().targetHand = null;
+        Assert.DoesNotContain("[exception]", Run.Capture(() => scene.Frames(2)));
+        Assert.Equal(0, Vector3.Distance(scene.Hands.MirrorPosition, scene.Hands.rightMirroredHand.position), 4);
     }
 
     [Fact]
@@ -89,6 +96,19 @@ public class SharedJobTests
         scene.Frames(2);
         Assert.Equal(0, Vector3.Distance(frozen, Wrist("RightHand").position), 4);
         Assert.Equal(-0.25f, Wrist("RightMirroredHand").position.x, 3);
+
+        // A hand without a HandShader counts as left: frozen while the left hand is the main one
+        GPv3.TrySetParameter("mainHand", (int)Hand.Left);
+        var bare = new GameObject("BareHand").AddComponent<HandSkeleton>();
+        Transform elbow = new GameObject("Elbow").transform;
+        elbow.SetParent(bare.transform);
+        new GameObject("Wrist").transform.SetParent(elbow);
+        bare.arm = new HandSkeleton.Arm(elbow);
+        bare.gameObject.AddComponent<CustomHandOverrides>();
+        scene.Frames(1);
+        elbow.position = Vector3.one;
+        scene.Frames(1);
+        Assert.Equal(0, Vector3.Distance(Vector3.zero, elbow.position), 4);
     }
 
     [Fact]

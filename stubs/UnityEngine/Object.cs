@@ -119,14 +119,14 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponentOfType(typeof(T));
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
 
-        public T GetComponentInChildren<T>()
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             T found = GetComponent<T>();
             if (found != null) return found;
             foreach (Transform child in transform)
             {
-                if (!child.gameObject.activeSelf) continue;
-                found = child.gameObject.GetComponentInChildren<T>();
+                if (!includeInactive && !child.gameObject.activeSelf) continue;
+                found = child.gameObject.GetComponentInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default;
@@ -175,7 +175,7 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
     }

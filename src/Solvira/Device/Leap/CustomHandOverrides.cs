@@ -127,10 +127,10 @@ namespace Solvira.Device.Leap
 			// If my hand is frozen and not mirrored (so invisible), replace positions with old
 			if (
 				Variables.MainHandVisibility == HandVisibility.Frozen
-				&& _handShader.handSide == Variables.MainHand
-				&& !_handShader.isMirrored
+				&& GetHand() == Variables.MainHand
+				&& !IsMirrored()
 			) {
-				// Needs _handShader set, since the condition reads it whenever a skeleton exists.
+				// Without a HandShader the hand counts as left and unmirrored, as GetHand says.
 				_previousData[bone].Apply(bone);
 			}
 			else

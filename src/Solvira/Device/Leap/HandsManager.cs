@@ -44,7 +44,7 @@ namespace Solvira.Device.Leap
             {
                 if (Variables.NotMirroredMovement)
                 {
-                    var mainHandTransform = Singleton<HandsManager>.Instance.GetMainHand().GetComponentInChildren<HandSkeleton>().arm.wrist.wristBone;
+                    var mainHandTransform = Singleton<HandsManager>.Instance.GetMainHand().GetComponentInChildren<HandSkeleton>(true).arm.wrist.wristBone;
                     if (Variables.MainHand == Hand.Left)
                     {
 
@@ -147,7 +147,7 @@ namespace Solvira.Device.Leap
                 return leftHand;
             }
 
-            return leftMirroredHand;
+            return rightMirroredHand;
         }
 
         public Transform GetRightHand()
@@ -157,7 +157,7 @@ namespace Solvira.Device.Leap
                 return rightHand;
             }
 
-            return rightMirroredHand;
+            return leftMirroredHand;
         }
         
 

@@ -29,11 +29,9 @@ namespace Solvira.Device.Leap
             transform.position = Singleton<HandsManager>.Instance.MirrorPosition;
             transform.LookAt(transform.position + Singleton<HandsManager>.Instance.MirrorDirection);
 
-            // Reads targetHand before its null check, so a null target throws here.
-            transform.localScale = targetHand.transform.localScale;
-
             if (targetHand != null)
             {
+                transform.localScale = targetHand.transform.localScale;
                 MirrorTransform(arm.elbowBone, targetHand.arm.elbowBone);
                 MirrorTransform(arm.wrist.wristBone, targetHand.arm.wrist.wristBone);
 
@@ -48,10 +46,9 @@ namespace Solvira.Device.Leap
                         }
                     }
 
+                // Override the local z scale just to reverse the hand.
+                transform.localScale = new Vector3(transform.localScale.x, transform.localScale.y, -transform.localScale.z);
             }
-
-            // Override the local z scale just to reverse the hand.
-            transform.localScale = new Vector3(transform.localScale.x, transform.localScale.y, -transform.localScale.z);
 
             void MirrorTransform(Transform transform, Transform origin)
             {
