@@ -392,7 +392,7 @@ public class GameManager : Singleton<GameManager>
 
         // Reflects across the mirror plane by subtracting twice the signed distance along the
         // mirror normal.
-        float distanceFromMirror = Vector3.Dot(_ballPosition - Singleton<HandsManager>.Instance.MirrorPosition, Singleton<HandsManager>.Instance.MirrorDirection);
+        float distanceFromMirror = Vector3.Dot(position - Singleton<HandsManager>.Instance.MirrorPosition, Singleton<HandsManager>.Instance.MirrorDirection);
         Vector3 shift = Singleton<HandsManager>.Instance.MirrorDirection * distanceFromMirror;
         return position - 2 * shift;
     }

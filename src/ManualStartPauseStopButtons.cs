@@ -110,6 +110,7 @@ public class ManualStartPauseStopButtons : MonoBehaviour
         isStopped = false;
 
         GameManager.Instance.EnableMirror();
+        OnStart.Invoke();
     }
     public void PauseAction()
     {
@@ -118,6 +119,7 @@ public class ManualStartPauseStopButtons : MonoBehaviour
         isStopped = false;
 
         GameManager.Instance.DisableMirror();
+        OnPause.Invoke();
     }
     void StopAction()
     {

@@ -65,7 +65,7 @@ public class USBDeviceDetector
 
         // Null class and both flags list every present device of every class.
         IntPtr deviceInfoSet = SetupDiGetClassDevs(IntPtr.Zero, null, IntPtr.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
-        if (deviceInfoSet == IntPtr.Zero)
+        if (deviceInfoSet == new IntPtr(-1))
         {
             Debug.LogError("Erreur SetupDiGetClassDevs");
             return false;

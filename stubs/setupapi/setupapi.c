@@ -31,7 +31,7 @@ void *SetupDiGetClassDevs(void *classGuid, const char *enumerator, void *hwndPar
     const char *dir = getenv("USB_DEVICES_PATH");
     if (!dir || !*dir) dir = "/sys/bus/usb/devices";
     DeviceList *list = calloc(1, sizeof *list);
-    if (!list) return NULL;
+    if (!list) return (void *)-1; /* INVALID_HANDLE_VALUE, as Windows gives on failure */
     DIR *d = opendir(dir);
     if (!d) return list; /* no USB bus: an empty list, as on a PC without devices */
     struct dirent *e;

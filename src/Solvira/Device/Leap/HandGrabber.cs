@@ -129,7 +129,7 @@ namespace Solvira.Device.Leap
 				var wasAlreadyGrabbedFromFormerList =
 					_possiblyGrabbedRigidbodies.Find(x => x.rigidbody == possiblyGrabbed.rigidbody);
 				var newGrabbedFromFormerList =
-					wasAlreadyGrabbedFromFormerList != null ? grabbedObjectsRbid.Find(x => x.rigidbody == possiblyGrabbed.rigidbody && x.thumbBone == possiblyGrabbed.thumbBone && x.fingerBone == possiblyGrabbed.fingerBone) : null;
+					wasAlreadyGrabbedFromFormerList != null ? _possiblyGrabbedRigidbodies.Find(x => x.rigidbody == possiblyGrabbed.rigidbody && x.thumbBone == possiblyGrabbed.thumbBone && x.fingerBone == possiblyGrabbed.fingerBone) : null;
 				if (wasAlreadyGrabbedFromFormerList != null && newGrabbedFromFormerList != null)
 				{
 					newPossiblyGrabbedRigidbodies.Add(possiblyGrabbed);

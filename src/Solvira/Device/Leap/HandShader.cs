@@ -26,7 +26,7 @@ namespace Solvira.Device.Leap
             // The config is read once at start. A null result makes Update throw when it reads the
             // masking flag.
             shaderConfig = GetCurrentHandShaderConfig();
-            _handBlockerRenderer = _handBlocker.GetComponentInChildren<Renderer>();
+            _handBlockerRenderer = _handBlocker ? _handBlocker.GetComponentInChildren<Renderer>() : null;
             // Applies the settings at once so the first rendered frame already has them.
             Update();
         }
