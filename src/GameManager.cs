@@ -104,7 +104,7 @@ public class GameManager : Singleton<GameManager>
         // Forces the Ultraleap service into head-mounted tracking. The whole line holding
         // "tracking_mode" is replaced, including its trailing comma, so this assumes the key is
         // not the last entry and that each key sits on its own line.
-        string ultraLeapConfigPath = $"C:\\ProgramData\\Ultraleap\\HandTracker\\hand_tracker_config.json";
+        string ultraLeapConfigPath = "C:\\ProgramData\\Ultraleap\\HandTracker\\hand_tracker_config.json";
 
         FileInfo ultraLeapConfig = new FileInfo(ultraLeapConfigPath);
         if (ultraLeapConfig.Exists)
@@ -185,10 +185,7 @@ public class GameManager : Singleton<GameManager>
 
     private void SaveSettings()
     {
-        Settings settings = new Settings();
-        {
-            settings.tableHeight = Variables.TableHeight;
-        }
+        Settings settings = new Settings { tableHeight = Variables.TableHeight };
 
         try
         {
@@ -416,8 +413,8 @@ public class GameManager : Singleton<GameManager>
         // larger root as the launch speed. For example, with g = 9.81, BounceHeight 0.5 and
         // ballScale 0.05, h = 0.475 and the roots are about 0.116 and 0.834, so initialSpeed is
         // 0.834. When there is no real root, Mathf.Max gets an empty array and returns 0.
-        float[] deltas = SecDegree( Physics.gravity.magnitude / 2, (Variables.BounceHeight - ballScale / 2) * -Physics.gravity.magnitude, Variables.BounceHeight - ballScale / 2 );
-        float initialSpeed = Mathf.Max( deltas );
+        float[] roots = SolveSecondDegree( Physics.gravity.magnitude / 2, (Variables.BounceHeight - ballScale / 2) * -Physics.gravity.magnitude, Variables.BounceHeight - ballScale / 2 );
+        float initialSpeed = Mathf.Max( roots );
         float bounceTime = 1 / Variables.BounceSpeed; // temps de descente = temps monté
         // Both the gravity step and the position step are scaled by this factor, so the whole
         // bounce runs faster or slower with BounceSpeed.
@@ -438,24 +435,24 @@ public class GameManager : Singleton<GameManager>
         }
 
         // Mirror ball (left)
-        Material mirrorBallMaterial = this.ballLeft.GetComponentInChildren<Renderer>().sharedMaterial;
-        mirrorBallMaterial.SetColor( "_mainColor", this._wantedHandOrientation == HandOrientation.Back ? this.backColor : this.palmColor );
-        mirrorBallMaterial.SetVector( "_mirrorOrigin", Singleton<HandsManager>.Instance.MirrorPosition );
-        mirrorBallMaterial.SetVector( "_mirrorNormal", Singleton<HandsManager>.Instance.MirrorDirection );
+        Material leftBallMaterial = this.ballLeft.GetComponentInChildren<Renderer>().sharedMaterial;
+        leftBallMaterial.SetColor( "_mainColor", this._wantedHandOrientation == HandOrientation.Back ? this.backColor : this.palmColor );
+        leftBallMaterial.SetVector( "_mirrorOrigin", Singleton<HandsManager>.Instance.MirrorPosition );
+        leftBallMaterial.SetVector( "_mirrorNormal", Singleton<HandsManager>.Instance.MirrorDirection );
         // The shader's mirror effect is off while the mirror is disabled or the main hand is
         // hidden.
-        mirrorBallMaterial.SetInt( "_mirrorEnabled", !Singleton<HandsManager>.Instance.mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Hidden ? 0 : 1 );
+        leftBallMaterial.SetInt( "_mirrorEnabled", !Singleton<HandsManager>.Instance.mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Hidden ? 0 : 1 );
 
         // Mirror ball (right)
-        Material mirrorBallMaterial2 = this.ballRight.GetComponentInChildren<Renderer>().sharedMaterial;
-        mirrorBallMaterial2.SetColor( "_mainColor", this._wantedHandOrientation == HandOrientation.Back ? this.backColor : this.palmColor );
-        mirrorBallMaterial2.SetVector( "_mirrorOrigin", Singleton<HandsManager>.Instance.MirrorPosition );
+        Material rightBallMaterial = this.ballRight.GetComponentInChildren<Renderer>().sharedMaterial;
+        rightBallMaterial.SetColor( "_mainColor", this._wantedHandOrientation == HandOrientation.Back ? this.backColor : this.palmColor );
+        rightBallMaterial.SetVector( "_mirrorOrigin", Singleton<HandsManager>.Instance.MirrorPosition );
         // The right ball uses the opposite normal because it lies on the other side of the mirror.
-        mirrorBallMaterial2.SetVector( "_mirrorNormal", -Singleton<HandsManager>.Instance.MirrorDirection );
-        mirrorBallMaterial2.SetInt( "_mirrorEnabled", !Singleton<HandsManager>.Instance.mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Hidden ? 0 : 1 );
+        rightBallMaterial.SetVector( "_mirrorNormal", -Singleton<HandsManager>.Instance.MirrorDirection );
+        rightBallMaterial.SetInt( "_mirrorEnabled", !Singleton<HandsManager>.Instance.mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Hidden ? 0 : 1 );
 
-        MainBall.transform.position = this._ballPosition;
-        SecBall.transform.position = MirroredPosition( this._ballPosition );
+        MainBall.position = this._ballPosition;
+        SecBall.position = MirroredPosition( this._ballPosition );
 
         Color sameColor = _wantedHandOrientation == HandOrientation.Palm ? new Color( palmColor.r, palmColor.g, palmColor.b, 0.05f) : new Color( backColor.r, backColor.g, backColor.b, 0.05f);
         this.ballBeamLeft.GetComponent<Renderer>().sharedMaterial.color = sameColor;
@@ -478,8 +475,8 @@ public class GameManager : Singleton<GameManager>
         }
 
 
-        MainBeam.transform.position = this.MainHandTarget.transform.position;
-        SecBeam.transform.position = MirroredPosition( this.MainHandTarget.transform.position );
+        MainBeam.position = this.MainHandTarget.position;
+        SecBeam.position = MirroredPosition( this.MainHandTarget.position );
 
         // Losing the hand removes the ball and remembers to respawn it. The next block respawns it
         // as soon as the hand is tracked again.
@@ -519,11 +516,11 @@ public class GameManager : Singleton<GameManager>
 
     public HandOrientation GetHandOrientation()
     {
-        float pw = Vector3.Dot( MainHandTarget.right, Vector3.up );
+        float rightUp = Vector3.Dot( MainHandTarget.right, Vector3.up );
         // Projects the hand's right axis on world up. Below 0.4 in magnitude the hand counts as
         // sideways (NotDefined). Otherwise the sign, ±1, is cast directly to HandOrientation, so
         // Palm and Back must keep the values +1 and −1.
-        return Mathf.Abs( pw ) >= 0.4f ? (HandOrientation)Mathf.RoundToInt( pw / Mathf.Abs( pw ) ) : HandOrientation.NotDefined;
+        return Mathf.Abs( rightUp ) >= 0.4f ? (HandOrientation)Mathf.RoundToInt( rightUp / Mathf.Abs( rightUp ) ) : HandOrientation.NotDefined;
     }
 
     private bool CheckForCollision(Vector3 previousBallPosition, Vector3 nextBallPosition)
@@ -537,12 +534,12 @@ public class GameManager : Singleton<GameManager>
         // The ray starts one ball size behind the previous position, so a contact that began
         // inside the plane this frame is still caught.
         Vector3 rayOrigin = previousBallPosition - (nextBallPosition - previousBallPosition).normalized * ballScale;
-        Ray vel = new Ray( rayOrigin, (nextBallPosition - rayOrigin).normalized );
+        Ray ray = new Ray( rayOrigin, (nextBallPosition - rayOrigin).normalized );
         // The contact plane sits one ball size above the hand target.
         Vector3 planePoint = MainHandTarget.position + Vector3.up * ballScale;
 
         Plane plane = new Plane( Vector3.up, planePoint );
-        if (plane.Raycast( vel, out float dist ) && dist <= Vector3.Distance( nextBallPosition, rayOrigin ))
+        if (plane.Raycast( ray, out float dist ) && dist <= Vector3.Distance( nextBallPosition, rayOrigin ))
         {
             Vector3 collisionPoint = rayOrigin + (nextBallPosition - rayOrigin).normalized * dist;
             float distanceToMiddle = Vector2.Distance( new Vector2( collisionPoint.x, collisionPoint.z ),
@@ -589,10 +586,10 @@ public class GameManager : Singleton<GameManager>
             this._ballControlledByAnimation = true;
             // The squash goes from 1 to 0.5 at mid-animation and back to 1. The ball is lowered by
             // the same amount but never below the hand.
-            float distance = 1 - 0.5f * Mathf.Sin( Mathf.PI * t / duration );
-            this.ballLeft.transform.localScale = new Vector3( 1, distance, 1 );
-            this.ballRight.transform.localScale = new Vector3( 1, distance, 1 );
-            Vector3 newPosition = savedBallPosition - Vector3.up * ballScale * (1 - distance);
+            float squash = 1 - 0.5f * Mathf.Sin( Mathf.PI * t / duration );
+            this.ballLeft.transform.localScale = new Vector3( 1, squash, 1 );
+            this.ballRight.transform.localScale = new Vector3( 1, squash, 1 );
+            Vector3 newPosition = savedBallPosition - Vector3.up * ballScale * (1 - squash);
             newPosition.y = Mathf.Max( newPosition.y, this.MainHandTarget.position.y );
             SetMainBallPosition( newPosition );
         }, () => {
@@ -693,10 +690,10 @@ public class GameManager : Singleton<GameManager>
             }
 
             this._ballControlledByAnimation = true;
-            float distance = t / duration;
+            float progress = t / duration;
             this.ballLeft.transform.localScale = Vector3.one * (t / duration);
             this.ballRight.transform.localScale = Vector3.one * (t / duration);
-            SetMainBallPosition( this._ballPosition + Vector3.up * Time.deltaTime * (0.5f / Variables.BounceSpeed) * (1 - distance));
+            SetMainBallPosition( this._ballPosition + Vector3.up * Time.deltaTime * (0.5f / Variables.BounceSpeed) * (1 - progress));
         }, () => {
             this._ballControlledByAnimation = false;
         } ) );
@@ -709,7 +706,7 @@ public class GameManager : Singleton<GameManager>
 
     #endregion Ball
 
-    private float[] SecDegree(float a, float b, float c)
+    private float[] SolveSecondDegree(float a, float b, float c)
     {
         float delta = b * b - 4 * a * c;
         if (delta < 0)
