@@ -44,7 +44,7 @@ public class HandArrows : MonoBehaviour
 	private void Update()
 	{
 		// Without overrides the hand counts as left and unmirrored.
-		handSide = (Hand)(handOverrides ? (int)handOverrides.GetHand() : (int)Hand.Left);
+		handSide = handOverrides ? handOverrides.GetHand() : Hand.Left;
 		isMirrored = handOverrides && handOverrides.IsMirrored();
 
 		isMainHand = ballSpawnerTarget == GameManager.MainHandTarget;
@@ -60,18 +60,18 @@ public class HandArrows : MonoBehaviour
 		// Left and mirrored each flip the sign, so a mirrored left hand uses -1 and a mirrored
 		// right hand +1, giving each hand the correct side of the mirror plane.
 		var handMultiplier = (handSide == Hand.Left ? 1 : -1) * (isMirrored ? -1 : 1);
-		var mirrorAxis = (float)handMultiplier * HandsManager.MirrorDirection;
+		var mirrorAxis = handMultiplier * HandsManager.MirrorDirection;
 		// Shader clipping is on only when the mirror runs and the main hand is not hidden.
-		var enabled = HandsManager.mirrorEnabled && Variables.MainHandVisibility != HandVisibility.Hidden ? 1 : 0;
+		var clippingEnabled = HandsManager.mirrorEnabled && Variables.MainHandVisibility != HandVisibility.Hidden ? 1 : 0;
 
 		palmMaterial.SetColor(palmColorProperty, GameManager.palmColor);
 		palmMaterial.SetVector(mirrorOriginProperty, HandsManager.MirrorPosition);
 		palmMaterial.SetVector(mirrorNormalProperty, mirrorAxis);
-		palmMaterial.SetInt(mirrorEnabledProperty, enabled);
+		palmMaterial.SetInt(mirrorEnabledProperty, clippingEnabled);
 
 		backMaterial.SetColor(palmColorProperty, GameManager.backColor);
 		backMaterial.SetVector(mirrorOriginProperty, HandsManager.MirrorPosition);
 		backMaterial.SetVector(mirrorNormalProperty, mirrorAxis);
-		backMaterial.SetInt(mirrorEnabledProperty, enabled);
+		backMaterial.SetInt(mirrorEnabledProperty, clippingEnabled);
     }
 }

@@ -49,8 +49,7 @@ public class USBDeviceDetector
         {
             foreach (DeviceInfo d in devices)
             {
-                bool b = IsDeviceConnected(d.VID, d.PID);
-                callBack.Invoke(d, b);
+                callBack.Invoke(d, IsDeviceConnected(d.VID, d.PID));
             }
             Thread.Sleep(1000);
         }
