@@ -21,13 +21,13 @@ public class FingerDetection : MonoBehaviour
 
     private void Start()
     {
-        CapsuleCollider Col = gameObject.AddComponent<CapsuleCollider>();
-        Col.isTrigger = true;
-        Col.radius = 0.0001f;
-        Col.height = 0.00025f;
+        CapsuleCollider capsule = gameObject.AddComponent<CapsuleCollider>();
+        capsule.isTrigger = true;
+        capsule.radius = 0.0001f;
+        capsule.height = 0.00025f;
         // The capsule spans upward from the origin, so Center (height/2) is its midpoint.
-        Col.center = Vector3.up * Col.height / 2;
-        Col.direction = 1; // Along Y.
+        capsule.center = Vector3.up * capsule.height / 2;
+        capsule.direction = 1; // Along Y.
 
         _previousPosition = Center;
     }

@@ -5,11 +5,11 @@ public static class GameObjectHelper
     /// <summary>
     /// Returns true only when the state actually changed, so callers can react to transitions.
     /// </summary>
-    public static bool SetActiveIfNeeded(this GameObject _gameObject, bool activate)
+    public static bool SetActiveIfNeeded(this GameObject gameObject, bool activate)
     {
-        if (_gameObject.activeSelf != activate)
+        if (gameObject.activeSelf != activate)
         {
-            _gameObject.SetActive(activate);
+            gameObject.SetActive(activate);
             return true;
         }
 

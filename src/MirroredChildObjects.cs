@@ -121,8 +121,8 @@ public class MirroredChildObjects : MonoBehaviour
         {
             for (int i = 0; i < _children.Length; i++)
             {
-                var haveRb = _children[i].GetComponent<Leap.Unity.Interaction.InteractionBehaviour>();
-                if (haveRb != null && !haveRb.isGrasped)
+                var interactionBehaviour = _children[i].GetComponent<Leap.Unity.Interaction.InteractionBehaviour>();
+                if (interactionBehaviour != null && !interactionBehaviour.isGrasped)
                 {
                     // Signed distance from the mirror along its direction. The sign tells which
                     // side of the mirror the object is on.

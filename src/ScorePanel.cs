@@ -21,8 +21,8 @@ public class ScorePanel : MonoBehaviour
 
 
         // Shows successes over total attempts. Example: 5 bounces and 2 failures display "5 / 7".
-        int succes = Variables.BackBounces + Variables.PalmBounces;
+        int successes = Variables.BackBounces + Variables.PalmBounces;
         int failures = Variables.Falls + Variables.BounceErrors;
-        score.text = succes.ToString() + " / " + (failures + succes).ToString();
+        score.text = successes.ToString() + " / " + (failures + successes).ToString();
     }
 }

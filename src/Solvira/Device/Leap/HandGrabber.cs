@@ -67,11 +67,11 @@ namespace Solvira.Device.Leap
 			/// <summary>
 			/// Gets a rotation aligned with the grab
 			/// </summary>
-			public Quaternion GradRotation()
+			public Quaternion GrabRotation()
 			{
 				var forward = GrabDirection();
-				var forward2 = GrabNormal();
-				return Quaternion.LookRotation(forward, forward2);
+				var upwards = GrabNormal();
+				return Quaternion.LookRotation(forward, upwards);
 			}
 
 			public Vector3 GetMovement()
@@ -94,7 +94,7 @@ namespace Solvira.Device.Leap
 		/// </summary>
 		void Update()
 		{
-			List<GrabbedObjects> grabbedObjectsRbid = new List<GrabbedObjects>();
+			List<GrabbedObjects> candidates = new List<GrabbedObjects>();
 
 			var thumbBoneRaycast = FingerRaycast(skeleton.arm.wrist.thumb.bones[0]);
 
@@ -115,13 +115,13 @@ namespace Solvira.Device.Leap
 
 				foreach (var finger in fingers)
 				{
-					grabbedObjectsRbid.Add(new GrabbedObjects(objectRb, raycastReport.bone, finger.bone));
+					candidates.Add(new GrabbedObjects(objectRb, raycastReport.bone, finger.bone));
 				}
 
 			}
 
 			List<GrabbedObjects> newPossiblyGrabbedRigidbodies = new List<GrabbedObjects>();
-			foreach (var possiblyGrabbed in grabbedObjectsRbid)
+			foreach (var possiblyGrabbed in candidates)
 			{
 				// Only the first candidate per Rigidbody is kept.
 				bool isAlreadyInTheList = newPossiblyGrabbedRigidbodies.Any(x => x.rigidbody == possiblyGrabbed.rigidbody);
@@ -192,26 +192,26 @@ namespace Solvira.Device.Leap
 		private List<RaycastHitImproved> FingerRaycast(Transform baseFingerBone)
 		{
 			List<RaycastHitImproved> result = new List<RaycastHitImproved>();
-			Transform tmpCurrentFingerBone = baseFingerBone;
-			while(tmpCurrentFingerBone != null)
+			Transform currentFingerBone = baseFingerBone;
+			while(currentFingerBone != null)
 			{
 				// Only the first child is followed, so the walk goes down one chain to the
 				// fingertip and stops at a bone without children.
-				var child = tmpCurrentFingerBone.childCount > 0 ? tmpCurrentFingerBone.GetChild(0) : null;
+				var child = currentFingerBone.childCount > 0 ? currentFingerBone.GetChild(0) : null;
 				
 				if(child != null)
 				{
 					// Each segment is cast from bone to child over exactly its length; hits under
 					// an InteractionManager, such as the hand's own colliders, are dropped.
-					var raycastResults = Physics.RaycastAll(tmpCurrentFingerBone.position, (child.position - tmpCurrentFingerBone.position).normalized, (child.position - tmpCurrentFingerBone.position).magnitude)
+					var raycastResults = Physics.RaycastAll(currentFingerBone.position, (child.position - currentFingerBone.position).normalized, (child.position - currentFingerBone.position).magnitude)
 						.ToList().FindAll(hit => !hit.collider.gameObject.GetComponentInParent<InteractionManager>())
-						.Select(hit => new RaycastHitImproved { raycastHit = hit, origin = tmpCurrentFingerBone.position, direction = (child.position - tmpCurrentFingerBone.position).normalized, maxDistance = (child.position - tmpCurrentFingerBone.position).magnitude, bone = tmpCurrentFingerBone })
+						.Select(hit => new RaycastHitImproved { raycastHit = hit, origin = currentFingerBone.position, direction = (child.position - currentFingerBone.position).normalized, maxDistance = (child.position - currentFingerBone.position).magnitude, bone = currentFingerBone })
 						.ToList();
 
 					result = result.Union(raycastResults).ToList();
 				}
 				
-				tmpCurrentFingerBone = child;
+				currentFingerBone = child;
 			}
 			return result;
 		}

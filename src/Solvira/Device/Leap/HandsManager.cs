@@ -99,21 +99,21 @@ namespace Solvira.Device.Leap
                 // The left hand interacts when it is the main hand and either the mirror is on or
                 // it is shown. It also interacts when it is the off hand and the mirror is off.
                 // The try blocks let a missing interaction hand be ignored.
-                bool isOveringLeft = Variables.MainHand == Hand.Left && (mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Visible)
+                bool isLeftInteracting = Variables.MainHand == Hand.Left && (mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Visible)
                 || Variables.MainHand == Hand.Right && !mirrorEnabled;
-                leftInteractionHand.contactEnabled = isOveringLeft;
-                leftInteractionHand.hoverEnabled = isOveringLeft;
-                leftInteractionHand.graspingEnabled = isOveringLeft;
+                leftInteractionHand.contactEnabled = isLeftInteracting;
+                leftInteractionHand.hoverEnabled = isLeftInteracting;
+                leftInteractionHand.graspingEnabled = isLeftInteracting;
             }
             catch (Exception) { }
 
             try
             {
-                bool isOveringRight = Variables.MainHand == Hand.Right && (mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Visible)
+                bool isRightInteracting = Variables.MainHand == Hand.Right && (mirrorEnabled || Variables.MainHandVisibility == HandVisibility.Visible)
                     || Variables.MainHand == Hand.Left && !mirrorEnabled;
-                rightInteractionHand.contactEnabled = isOveringRight;
-                rightInteractionHand.hoverEnabled = isOveringRight;
-                rightInteractionHand.graspingEnabled = isOveringRight;
+                rightInteractionHand.contactEnabled = isRightInteracting;
+                rightInteractionHand.hoverEnabled = isRightInteracting;
+                rightInteractionHand.graspingEnabled = isRightInteracting;
             }
             catch (Exception) { }
 
