@@ -7,10 +7,6 @@ using Solvira.Tools;
 public enum SkinType { Blue, Skin, Robot, None }
 public enum Mode { Mirror_Ball, Mirror_Object }
 public enum Position { Standing, Seated }
-/// <summary>
-/// Settings wrapper: each property reads or writes a named GPv3 parameter, falling back to the
-/// given default.
-/// </summary>
 public enum T { A, B }
 public enum Responder { Space, Mouse, Manette }
 public enum MiniGame { Free, Buzzers, Slots, Shapes }
@@ -18,6 +14,10 @@ public enum Hand { Left, Right }
 public enum HandPose { Hide, Opened, Spread }
 public enum HandVisibility { Visible, Hidden, Frozen }
 public enum SequenceType { Sequence, Alternative, Random }
+/// <summary>
+/// Settings wrapper: each property reads or writes a named GPv3 parameter, falling back to the
+/// given default.
+/// </summary>
 public static class Variables
 {
 	/// <summary>
