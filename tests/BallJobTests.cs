@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 1–7: the ball exercise, run through the scene and the frame loop.</summary>
+/// <summary>The ball exercise, run through the scene and the frame loop.</summary>
 public class BallJobTests
 {
     private static Transform Ball(Scene scene) => scene.Game.ballRight.transform;

@@ -4,7 +4,7 @@ using Solvira.PatientManager;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 8–13 (the object exercise) and 26 (small components), through the scene and the frame loop.</summary>
+/// <summary>The object exercise and the small components, run through the scene and the frame loop.</summary>
 public class ObjectJobTests
 {
     private static Scene Start(int miniGame, bool mirror = false, bool leap = false)

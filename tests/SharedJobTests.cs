@@ -5,7 +5,7 @@ using Solvira.Utility.UI;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 14–25, shared by both exercises, run through the scene and the frame loop.</summary>
+/// <summary>What both exercises share, run through the scene and the frame loop.</summary>
 public class SharedJobTests
 {
     private static Transform Wrist(string hand) => Run.Find(hand + "/Elbow/Wrist").transform;
