@@ -137,9 +137,9 @@ namespace Solvira.Device.Leap
 			{
 				// BoneData is a struct, so the copy is edited and written back; editing the
 				// dictionary value in place would not compile.
-				var tmp = _previousData[bone];
-				tmp.Capture(bone);
-				_previousData[bone] = tmp;
+				var boneData = _previousData[bone];
+				boneData.Capture(bone);
+				_previousData[bone] = boneData;
 			}
 		}
 

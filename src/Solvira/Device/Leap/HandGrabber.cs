@@ -128,14 +128,14 @@ namespace Solvira.Device.Leap
 				if (isAlreadyInTheList) continue;
 				var wasAlreadyGrabbedFromFormerList =
 					_possiblyGrabbedRigidbodies.Find(x => x.rigidbody == possiblyGrabbed.rigidbody);
-				var newGrabbedFromFormerList =
+				var samePinchFromFormerList =
 					wasAlreadyGrabbedFromFormerList != null ? _possiblyGrabbedRigidbodies.Find(x => x.rigidbody == possiblyGrabbed.rigidbody && x.thumbBone == possiblyGrabbed.thumbBone && x.fingerBone == possiblyGrabbed.fingerBone) : null;
-				if (wasAlreadyGrabbedFromFormerList != null && newGrabbedFromFormerList != null)
+				if (wasAlreadyGrabbedFromFormerList != null && samePinchFromFormerList != null)
 				{
 					newPossiblyGrabbedRigidbodies.Add(possiblyGrabbed);
 					// Keeps the parent saved at the first grab, since the new candidate read its
 					// parent after it was already reparented to the thumb.
-					newPossiblyGrabbedRigidbodies.Last().lastParent = newGrabbedFromFormerList.lastParent;
+					newPossiblyGrabbedRigidbodies.Last().lastParent = samePinchFromFormerList.lastParent;
 					Debug.Log("Object still grabbed : " + possiblyGrabbed.rigidbody.name);
 				}
 				else
